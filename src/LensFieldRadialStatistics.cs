@@ -1,0 +1,794 @@
+using System.Collections.Generic;
+using System.Drawing;
+using Altevan.ImageObjects;
+using Image = Altevan.ImageObjects.Image;
+
+namespace Altevan.LensField
+{
+	public class LensFieldRadialStatistics
+	{
+		public enum OuterEdgeAlgorithms
+		{
+			None,
+			SDMax,
+			HalfMean
+		}
+
+		public enum PostProcessAlgorithms
+		{
+			None,
+			Unkink,
+			Smooth,
+			UnkinkSmooth
+		}
+
+		public enum LineAlgorithms
+		{
+			MeanRatio,
+			MeanRatioStartMax
+		}
+
+		public enum CombineAlgorithms
+		{
+			Mean,
+			WeightedMean1,
+			WeightedMean2,
+			RMS,
+			Max
+		}
+
+		private double[] m_MinArray;
+
+		private double[] m_MaxArray;
+
+		private double[] m_MeanArray;
+
+		private double[] m_SDArray;
+
+		private int m_CacheMeanMaxIndex = -1;
+
+		private OuterEdgeAlgorithms m_CacheOuterEdge;
+
+		private int m_CacheOuterEdgeIndex = -1;
+
+		public double[] MinArray
+		{
+			get
+			{
+				return m_MinArray;
+			}
+		}
+
+		public double[] MaxArray
+		{
+			get
+			{
+				return m_MaxArray;
+			}
+		}
+
+		public double[] MeanArray
+		{
+			get
+			{
+				return m_MeanArray;
+			}
+		}
+
+		public double[] SDArray
+		{
+			get
+			{
+				return m_SDArray;
+			}
+		}
+
+		public int Length
+		{
+			get
+			{
+				// Length is the shortest of the four arrays.
+				int num = m_MinArray.Length;
+				if (num > m_MaxArray.Length)
+				{
+					num = m_MaxArray.Length;
+				}
+				if (num > m_MeanArray.Length)
+				{
+					num = m_MeanArray.Length;
+				}
+				if (num > m_SDArray.Length)
+				{
+					num = m_SDArray.Length;
+				}
+				return num;
+			}
+		}
+
+		public static int LengthMin(List<LensFieldRadialStatistics> list)
+		{
+			int result = 0;
+			if (list != null && list.Count > 0)
+			{
+				result = list[0].Length;
+				for (int i = 1; i < list.Count; i++)
+				{
+					if (result > list[i].Length)
+					{
+						result = list[i].Length;
+					}
+				}
+			}
+			return result;
+		}
+
+		public static int LengthMax(List<LensFieldRadialStatistics> list)
+		{
+			int result = 0;
+			if (list != null && list.Count > 0)
+			{
+				result = list[0].Length;
+				for (int i = 1; i < list.Count; i++)
+				{
+					if (result < list[i].Length)
+					{
+						result = list[i].Length;
+					}
+				}
+			}
+			return result;
+		}
+
+		public double MinMin
+		{
+			get
+			{
+				double num = m_MinArray[0];
+				for (int i = 1; i < m_MinArray.Length; i++)
+				{
+					if (num > m_MinArray[i])
+					{
+						num = m_MinArray[i];
+					}
+				}
+				return num;
+			}
+		}
+
+		/// <summary>
+		/// These list helpers return 0 for a null or empty list.
+		/// </summary>
+		public static double MinMinMin(List<LensFieldRadialStatistics> list)
+		{
+			double result = 0.0;
+			if (list != null && list.Count > 0)
+			{
+				result = list[0].MinMin;
+				for (int i = 1; i < list.Count; i++)
+				{
+					if (result > list[i].MinMin)
+					{
+						result = list[i].MinMin;
+					}
+				}
+			}
+			return result;
+		}
+
+		public double MaxMax
+		{
+			get
+			{
+				double num = m_MaxArray[0];
+				for (int i = 1; i < m_MaxArray.Length; i++)
+				{
+					if (num < m_MaxArray[i])
+					{
+						num = m_MaxArray[i];
+					}
+				}
+				return num;
+			}
+		}
+
+		public static double MaxMaxMax(List<LensFieldRadialStatistics> list)
+		{
+			double result = 0.0;
+			if (list != null && list.Count > 0)
+			{
+				result = list[0].MaxMax;
+				for (int i = 1; i < list.Count; i++)
+				{
+					if (result < list[i].MaxMax)
+					{
+						result = list[i].MaxMax;
+					}
+				}
+			}
+			return result;
+		}
+
+		public double MeanMin
+		{
+			get
+			{
+				double num = m_MeanArray[0];
+				for (int i = 1; i < m_MeanArray.Length; i++)
+				{
+					if (num > m_MeanArray[i])
+					{
+						num = m_MeanArray[i];
+					}
+				}
+				return num;
+			}
+		}
+
+		public static double MeanMinMin(List<LensFieldRadialStatistics> list)
+		{
+			double result = 0.0;
+			if (list != null && list.Count > 0)
+			{
+				result = list[0].MeanMin;
+				for (int i = 1; i < list.Count; i++)
+				{
+					if (result > list[i].MeanMin)
+					{
+						result = list[i].MeanMin;
+					}
+				}
+			}
+			return result;
+		}
+
+		public double MeanMax
+		{
+			get
+			{
+				double num = m_MeanArray[0];
+				m_CacheMeanMaxIndex = 0;
+				for (int i = 1; i < m_MeanArray.Length; i++)
+				{
+					if (num < m_MeanArray[i])
+					{
+						num = m_MeanArray[i];
+						m_CacheMeanMaxIndex = i;
+					}
+				}
+				return num;
+			}
+		}
+
+		public static double MeanMaxMax(List<LensFieldRadialStatistics> list)
+		{
+			double result = 0.0;
+			if (list != null && list.Count > 0)
+			{
+				result = list[0].MeanMax;
+				for (int i = 1; i < list.Count; i++)
+				{
+					if (result < list[i].MeanMax)
+					{
+						result = list[i].MeanMax;
+					}
+				}
+			}
+			return result;
+		}
+
+		public int MeanMaxIndex
+		{
+			get
+			{
+				// MeanMaxIndex is set as a side effect of reading MeanMax.
+				if (m_CacheMeanMaxIndex < 0)
+				{
+					double meanMax = MeanMax;
+				}
+				return m_CacheMeanMaxIndex;
+			}
+		}
+
+		public double SDMin
+		{
+			get
+			{
+				double num = m_SDArray[0];
+				for (int i = 1; i < m_SDArray.Length; i++)
+				{
+					if (num > m_SDArray[i])
+					{
+						num = m_SDArray[i];
+					}
+				}
+				return num;
+			}
+		}
+
+		public static double SDMinMin(List<LensFieldRadialStatistics> list)
+		{
+			double result = 0.0;
+			if (list != null && list.Count > 0)
+			{
+				result = list[0].SDMin;
+				for (int i = 1; i < list.Count; i++)
+				{
+					if (result > list[i].SDMin)
+					{
+						result = list[i].SDMin;
+					}
+				}
+			}
+			return result;
+		}
+
+		public double SDMax
+		{
+			get
+			{
+				double num = m_SDArray[0];
+				for (int i = 1; i < m_SDArray.Length; i++)
+				{
+					if (num < m_SDArray[i])
+					{
+						num = m_SDArray[i];
+					}
+				}
+				return num;
+			}
+		}
+
+		public static double SDMaxMax(List<LensFieldRadialStatistics> list)
+		{
+			double result = 0.0;
+			if (list != null && list.Count > 0)
+			{
+				result = list[0].SDMax;
+				for (int i = 1; i < list.Count; i++)
+				{
+					if (result < list[i].SDMax)
+					{
+						result = list[i].SDMax;
+					}
+				}
+			}
+			return result;
+		}
+
+		public int OuterEdgeIndex(OuterEdgeAlgorithms outeredge)
+		{
+			// The result is cached per algorithm; the None algorithm and no match fall back to the
+			// last index.
+			if (m_CacheOuterEdge != outeredge || m_CacheOuterEdgeIndex < 0)
+			{
+				m_CacheOuterEdge = outeredge;
+				m_CacheOuterEdgeIndex = Length - 1;
+				switch (m_CacheOuterEdge)
+				{
+				case OuterEdgeAlgorithms.SDMax:
+					for (int j = 0; j < Length; j++)
+					{
+						if (m_SDArray[j] == SDMax)
+						{
+							m_CacheOuterEdgeIndex = j;
+							break;
+						}
+					}
+					break;
+				case OuterEdgeAlgorithms.HalfMean:
+				{
+					for (int i = 0; i < Length; i++)
+					{
+						// HalfMean picks the first position whose mean falls below halfway between
+						// the overall minimum and maximum.
+						if (m_MeanArray[i] - MinMin < (MaxMax - MinMin) / 2.0)
+						{
+							m_CacheOuterEdgeIndex = i;
+							break;
+						}
+					}
+					break;
+				}
+				}
+			}
+			return m_CacheOuterEdgeIndex;
+		}
+
+		private LensFieldRadialStatistics(int size)
+		{
+			m_MinArray = new double[size];
+			m_MaxArray = new double[size];
+			m_MeanArray = new double[size];
+			m_SDArray = new double[size];
+			for (int i = 0; i < size; i++)
+			{
+				m_MinArray[i] = 0.0;
+				m_MaxArray[i] = 0.0;
+				m_MeanArray[i] = 0.0;
+				m_SDArray[i] = 0.0;
+			}
+		}
+
+		public LensFieldRadialStatistics(Image image, List<PointF> samplepoints, double sampleradius)
+			: this((samplepoints == null) ? 1 : samplepoints.Count)
+		{
+			if (image != null && image.IsCreated && samplepoints != null)
+			{
+				for (int i = 0; i < samplepoints.Count; i++)
+				{
+					PointF pointF = samplepoints[i];
+					Altevan.ImageObjects.Point imageobjectscentre = new Altevan.ImageObjects.Point((float)((double)pointF.X - sampleradius), (float)((double)samplepoints[i].Y - sampleradius));
+					image.SetROIEllipsoid(imageobjectscentre, (int)(2.0 * sampleradius), (int)(2.0 * sampleradius), 0, 0, 0);
+					image.PixelStatisticsWithinROI(out MinArray[i], out MaxArray[i], out MeanArray[i], out SDArray[i]);
+					image.SetROINone();
+				}
+			}
+		}
+
+		public static bool FindCentreOffset(Image image, out double centreoffsetx, out double centreoffsety)
+		{
+			bool result = false;
+			centreoffsetx = 0.0;
+			centreoffsety = 0.0;
+			if (image != null && image.IsCreated)
+			{
+				// The search ellipse is half the shorter side across, placed so it is centred on
+				// the image; this keeps bright edge regions out of the range.
+				int num = ((image.SizeX < image.SizeY) ? image.SizeX : image.SizeY) / 2;
+				Altevan.ImageObjects.Point imageobjectscentre = new Altevan.ImageObjects.Point((float)((image.SizeX - num) / 2), (float)((image.SizeY - num) / 2));
+				image.SetROIEllipsoid(imageobjectscentre, num, num, 0, 0, 0);
+				double mindata;
+				double maxdata;
+				image.PixelRangeWithinROI(out mindata, out maxdata);
+				Blobs blobs = new Blobs();
+				// Blobs are thresholded over the top quarter of the central range, e.g. min 40 and
+				// max 200 give a threshold band of 160 to 200.
+				blobs.Analyse(image, (maxdata - (maxdata - mindata) / 4.0), maxdata);
+				image.SetROINone();
+				// The blob nearest the image centre wins; the offset is measured from the centre,
+				// so the first blob seeds the comparison.
+				foreach (Blob item in blobs)
+				{
+					if (!result)
+					{
+						centreoffsetx = ((Coordinates)item.CentreOfArea).x - image.SizeX / 2;
+						centreoffsety = ((Coordinates)item.CentreOfArea).y - image.SizeY / 2;
+						result = true;
+						continue;
+					}
+					float num2 = ((Coordinates)item.CentreOfArea).x - image.SizeX / 2;
+					float num3 = ((Coordinates)item.CentreOfArea).y - image.SizeY / 2;
+					if (System.Math.Pow(num2, 2.0) + System.Math.Pow(num3, 2.0) < System.Math.Pow(centreoffsetx, 2.0) + System.Math.Pow(centreoffsety, 2.0))
+					{
+						centreoffsetx = num2;
+						centreoffsety = num3;
+					}
+				}
+			}
+			return result;
+		}
+
+		public static int FindRadialLength(double imagewidth, double imageheight, double centreoffsetx, double centreoffsety, double angle)
+		{
+			int result = 0;
+			// Returns 0 unless the offset centre lies inside the image.
+			if (imagewidth > System.Math.Abs(2.0 * centreoffsetx) && imageheight > System.Math.Abs(2.0 * centreoffsety))
+			{
+				// Corner angles are measured from the offset centre and wrapped into 0 to 2π,
+				// running right-bottom, left-bottom, left-top, right-top, so each band of angle
+				// maps to one image edge.
+				double num = System.Math.Atan2(imageheight / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
+				if (num < 0.0)
+				{
+					num += System.Math.PI * 2.0;
+				}
+				double num2 = System.Math.Atan2(imageheight / 2.0 - centreoffsety, (0.0 - imagewidth) / 2.0 - centreoffsetx);
+				if (num2 < 0.0)
+				{
+					num2 += System.Math.PI * 2.0;
+				}
+				double num3 = System.Math.Atan2((0.0 - imageheight) / 2.0 - centreoffsety, (0.0 - imagewidth) / 2.0 - centreoffsetx);
+				if (num3 < 0.0)
+				{
+					num3 += System.Math.PI * 2.0;
+				}
+				double num4 = System.Math.Atan2((0.0 - imageheight) / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
+				if (num4 < 0.0)
+				{
+					num4 += System.Math.PI * 2.0;
+				}
+				// The angle is wrapped into 0 to 2π to be compared with the corner angles.
+				while (angle < 0.0)
+				{
+					angle += System.Math.PI * 2.0;
+				}
+				while (angle > System.Math.PI * 2.0)
+				{
+					angle -= System.Math.PI * 2.0;
+				}
+				// The length is the distance along the ray to the edge it leaves through, e.g.
+				// width 100, offset 0 and angle 0 give 50.
+				if (angle < num)
+				{
+					result = (int)System.Math.Floor((imagewidth / 2.0 - centreoffsetx) / System.Math.Abs(System.Math.Cos(angle)));
+				}
+				else if (angle < num2)
+				{
+					result = (int)System.Math.Floor((imageheight / 2.0 - centreoffsety) / System.Math.Abs(System.Math.Sin(angle)));
+				}
+				else if (angle < num3)
+				{
+					result = (int)System.Math.Floor((imagewidth / 2.0 + centreoffsetx) / System.Math.Abs(System.Math.Cos(angle)));
+				}
+				else if (angle < num4)
+				{
+					result = (int)System.Math.Floor((imageheight / 2.0 + centreoffsety) / System.Math.Abs(System.Math.Sin(angle)));
+				}
+				else
+				{
+					result = (int)System.Math.Floor((imagewidth / 2.0 - centreoffsetx) / System.Math.Abs(System.Math.Cos(angle)));
+				}
+			}
+			return result;
+		}
+
+		public static int FindLongestRadialLength(double imagewidth, double imageheight, double centreoffsetx, double centreoffsety)
+		{
+			if (imagewidth > System.Math.Abs(2.0 * centreoffsetx) && imageheight > System.Math.Abs(2.0 * centreoffsety))
+			{
+				// The longest ray runs to the corner opposite the offset, e.g. 100 by 60 with
+				// offset (10, 0) gives sqrt(60² + 30²), truncated to 67.
+				double num = imagewidth / 2.0 + System.Math.Abs(centreoffsetx);
+				double num2 = imageheight / 2.0 + System.Math.Abs(centreoffsety);
+				return (int)System.Math.Sqrt(System.Math.Pow(num, 2.0) + System.Math.Pow(num2, 2.0));
+			}
+			return 0;
+		}
+
+		public static double FindLongestRadialAngle(double imagewidth, double imageheight, double centreoffsetx, double centreoffsety)
+		{
+			double num = 0.0;
+			if (imagewidth > System.Math.Abs(2.0 * centreoffsetx) && imageheight > System.Math.Abs(2.0 * centreoffsety))
+			{
+				double num2 = imagewidth / 2.0 + System.Math.Abs(centreoffsetx);
+				double num3 = imageheight / 2.0 + System.Math.Abs(centreoffsety);
+				// Each quadrant of the offset points the ray at the opposite corner; a zero offset
+				// takes the first branch.
+				if (centreoffsetx <= 0.0 && centreoffsety <= 0.0)
+				{
+					num = System.Math.Atan2(num3, num2);
+				}
+				else if (centreoffsetx >= 0.0 && centreoffsety <= 0.0)
+				{
+					num = System.Math.Atan2(num3, 0.0 - num2);
+				}
+				else if (centreoffsetx >= 0.0 && centreoffsety >= 0.0)
+				{
+					num = System.Math.Atan2(0.0 - num3, 0.0 - num2);
+				}
+				else if (centreoffsetx <= 0.0 && centreoffsety >= 0.0)
+				{
+					num = System.Math.Atan2(0.0 - num3, num2);
+				}
+				while (num < 0.0)
+				{
+					num += System.Math.PI * 2.0;
+				}
+			}
+			return num;
+		}
+
+		public static List<PointF> GenerateSamplePoints(double imagewidth, double imageheight, double centreoffsetx, double centreoffsety, double angle, int samplecount, double samplestep)
+		{
+			List<PointF> list = new List<PointF>();
+			for (int i = 0; i < samplecount; i++)
+			{
+				// Point i lies i × samplestep along the ray from the offset centre, so point 0 is
+				// the centre itself.
+				list.Add(new PointF((float)(imagewidth / 2.0 + centreoffsetx + samplestep * (double)i * System.Math.Cos(angle)), (float)(imageheight / 2.0 + centreoffsety + samplestep * (double)i * System.Math.Sin(angle))));
+			}
+			return list;
+		}
+
+		public static double[] GenerateCorrectionArray(List<LensFieldRadialStatistics> statslist, OuterEdgeAlgorithms outeredge, LineAlgorithms linealgorithm, CombineAlgorithms combinealgorithm, PostProcessAlgorithms postprocessalgorithm)
+		{
+			if (statslist != null && statslist.Count > 0)
+			{
+				int num = LengthMax(statslist);
+				List<double> list = new List<double>();
+				bool flag = false;
+				switch (linealgorithm)
+				{
+				case LineAlgorithms.MeanRatioStartMax:
+					flag = true;
+					break;
+				}
+				for (int i = 0; i < num; i++)
+				{
+					double num2 = 0.0;
+					double num3 = 0.0;
+					foreach (LensFieldRadialStatistics item in statslist)
+					{
+						// With MeanRatioStartMax, positions up to the brightest point add count
+						// but no falloff, so these contribute a correction of 1.
+						if (flag && i <= item.MeanMaxIndex)
+						{
+							switch (combinealgorithm)
+							{
+							case CombineAlgorithms.RMS:
+							case CombineAlgorithms.Max:
+							case CombineAlgorithms.Mean:
+							case CombineAlgorithms.WeightedMean1:
+							case CombineAlgorithms.WeightedMean2:
+								num3 += 1.0;
+								break;
+							}
+						}
+						else
+						{
+							// Lines shorter than this position, or past their outer edge, drop
+							// out.
+							if (i > item.OuterEdgeIndex(outeredge))
+							{
+								continue;
+							}
+							double num4 = 0.0;
+							switch (linealgorithm)
+							{
+							case LineAlgorithms.MeanRatioStartMax:
+							case LineAlgorithms.MeanRatio:
+								// Falloff is the fraction below the line's brightest mean, e.g.
+								// max 200 and mean 150 give 0.25.
+								num4 = (item.MeanMax - item.MeanArray[i]) / item.MeanMax;
+								break;
+							}
+							switch (combinealgorithm)
+							{
+							case CombineAlgorithms.Mean:
+								num2 += num4;
+								num3 += 1.0;
+								break;
+							case CombineAlgorithms.WeightedMean1:
+							case CombineAlgorithms.WeightedMean2:
+							{
+								// Weight shrinks towards the outer edge: edge 10 at position 7
+								// gives 4, or 2 for WeightedMean2.
+								double num5 = item.OuterEdgeIndex(outeredge) - i + 1;
+								if (combinealgorithm == CombineAlgorithms.WeightedMean2)
+								{
+									num5 = System.Math.Sqrt(num5);
+								}
+								num2 += num4 * num5;
+								num3 += num5;
+								break;
+							}
+							case CombineAlgorithms.RMS:
+								num2 += System.Math.Pow(num4, 2.0);
+								num3 += 1.0;
+								break;
+							case CombineAlgorithms.Max:
+								// Max keeps the smallest falloff, so the correction is the highest
+								// of the lines.
+								if (num3 == 0.0 || num2 > num4)
+								{
+									num2 = num4;
+								}
+								num3 += 1.0;
+								break;
+							}
+						}
+					}
+					// The curve stops at the first position where no line contributes.
+					if (!(num3 > 0.0))
+					{
+						break;
+					}
+					double num6 = 1.0;
+					switch (combinealgorithm)
+					{
+					case CombineAlgorithms.Mean:
+					case CombineAlgorithms.WeightedMean1:
+					case CombineAlgorithms.WeightedMean2:
+						num6 = 1.0 - num2 / num3;
+						break;
+					case CombineAlgorithms.RMS:
+						num6 = 1.0 - System.Math.Sqrt(num2 / num3);
+						break;
+					case CombineAlgorithms.Max:
+						num6 = 1.0 - num2;
+						break;
+					}
+					list.Add(num6);
+				}
+				if (list.Count > 0)
+				{
+					double[] array = new double[list.Count];
+					list.CopyTo(array);
+					switch (postprocessalgorithm)
+					{
+					case PostProcessAlgorithms.Unkink:
+					case PostProcessAlgorithms.UnkinkSmooth:
+						// Walking from the outer end inwards, each value is raised to at least its
+						// outer neighbour, so the curve never rises going outwards.
+						for (int k = array.Length - 2; k >= 0; k--)
+						{
+							if (array[k] < array[k + 1])
+							{
+								array[k] = array[k + 1];
+							}
+						}
+						break;
+					}
+					switch (postprocessalgorithm)
+					{
+					case PostProcessAlgorithms.Smooth:
+					case PostProcessAlgorithms.UnkinkSmooth:
+						// The kernel holds e^-k for k = 0..9.
+						return GenerateFilteredArray(array, new double[10]
+						{
+							1.0,
+							0.367879441,
+							0.135335283,
+							0.049787068,
+							0.018315639,
+							0.006737947,
+							0.002478752,
+							0.000911882,
+							0.000335463,
+							0.00012341
+						});
+					default:
+						return array;
+					}
+				}
+			}
+			return null;
+		}
+
+		private static double[] GenerateFilteredArray(double[] inputarray, double[] kernel)
+		{
+			if (inputarray != null && inputarray.Length > 1 && kernel != null && kernel.Length > 1)
+			{
+				// The side weights count twice because each is applied to both neighbours, so the
+				// weights sum to num.
+				double num = kernel[0];
+				for (int i = 1; i < kernel.Length; i++)
+				{
+					num += kernel[i] * 2.0;
+				}
+				if (num != 0.0)
+				{
+					double[] array = new double[inputarray.Length];
+					for (int j = 0; j < array.Length; j++)
+					{
+						double num2 = inputarray[j] * kernel[0];
+						for (int k = 1; k < kernel.Length; k++)
+						{
+							// Beyond either end the end value is repeated, so a flat curve passes
+							// through unchanged.
+							if (j - k < 0)
+							{
+								num2 += inputarray[0] * kernel[k];
+							}
+							else
+							{
+								num2 += inputarray[j - k] * kernel[k];
+							}
+							if (j + k >= inputarray.Length)
+							{
+								num2 += inputarray[inputarray.Length - 1] * kernel[k];
+							}
+							else
+							{
+								num2 += inputarray[j + k] * kernel[k];
+							}
+						}
+						array[j] = num2 / num;
+					}
+					return array;
+				}
+			}
+			return inputarray;
+		}
+	}
+}
