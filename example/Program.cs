@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Altevan.ImageObjects;
-using Altevan.LensField;
 using Image = Altevan.ImageObjects.Image;
 
 namespace Altevan.LensField.Example

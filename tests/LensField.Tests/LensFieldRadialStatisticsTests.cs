@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Altevan.ImageObjects;
-using Altevan.LensField;
 using Xunit;
 using Image = Altevan.ImageObjects.Image;
 using Statistics = Altevan.LensField.LensFieldRadialStatistics;

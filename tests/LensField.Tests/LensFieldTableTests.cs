@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Altevan.ImageObjects;
-using Altevan.LensField;
 using Xunit;
 
 namespace Altevan.LensField.Tests
@@ -172,7 +171,7 @@ namespace Altevan.LensField.Tests
             Curves.AssertEqual(new[] { 0.6, 1 }, new[] { min, max });
 
             // pixel (3, 3) lies one pixel right of and below the centre (2, 2).
-            image.SetROIEllipsoid(new Altevan.ImageObjects.Point(2.5f, 2.5f), 1, 1, 0, 0, 0);
+            image.SetROIEllipsoid(new Point(2.5f, 2.5f), 1, 1, 0, 0, 0);
             image.PixelStatisticsWithinROI(out min, out max, out double mean, out double sd);
             Assert.Equal(0.8 - 0.2 * (Math.Sqrt(2) - 1), mean, 6);
         }
