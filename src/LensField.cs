@@ -59,7 +59,19 @@ namespace Altevan.LensField
                 {
                     for (int i = 0; i < Items.GetLength(0); i++)
                     {
-                        if (Items[i, 0, 0] != null) result.Add(Items[i, 0, 0].Zoom);
+                        // take the value of the first item present at this index, so that list positions
+                        // stay table indices; NaN marks an index that holds no item.
+                        double zoom = double.NaN;
+
+                        for (int j = 0; j < Items.GetLength(1) && double.IsNaN(zoom); j++)
+                        {
+                            for (int k = 0; k < Items.GetLength(2) && double.IsNaN(zoom); k++)
+                            {
+                                if (Items[i, j, k] != null) zoom = Items[i, j, k].Zoom;
+                            }
+                        }
+
+                        result.Add(zoom);
                     }
                 }
 
@@ -77,7 +89,18 @@ namespace Altevan.LensField
                 {
                     for (int i = 0; i < Items.GetLength(1); i++)
                     {
-                        if (Items[0, i, 0] != null) result.Add(Items[0, i, 0].Iris);
+                        // as in ZoomList, list positions stay table indices.
+                        double iris = double.NaN;
+
+                        for (int j = 0; j < Items.GetLength(0) && double.IsNaN(iris); j++)
+                        {
+                            for (int k = 0; k < Items.GetLength(2) && double.IsNaN(iris); k++)
+                            {
+                                if (Items[j, i, k] != null) iris = Items[j, i, k].Iris;
+                            }
+                        }
+
+                        result.Add(iris);
                     }
                 }
 
@@ -95,7 +118,18 @@ namespace Altevan.LensField
                 {
                     for (int i = 0; i < Items.GetLength(2); i++)
                     {
-                        if (Items[0, 0, i] != null) result.Add(Items[0, 0, i].Focus);
+                        // as in ZoomList, list positions stay table indices.
+                        double focus = double.NaN;
+
+                        for (int j = 0; j < Items.GetLength(0) && double.IsNaN(focus); j++)
+                        {
+                            for (int k = 0; k < Items.GetLength(1) && double.IsNaN(focus); k++)
+                            {
+                                if (Items[j, k, i] != null) focus = Items[j, k, i].Focus;
+                            }
+                        }
+
+                        result.Add(focus);
                     }
                 }
 
@@ -422,6 +456,7 @@ namespace Altevan.LensField
                         if (arraylength > 0)
                         {
                             correctionarray = new double[arraylength];
+                            double weightsum = 0.0;
 
                             for (i = 0; i < 2; i++)
                             {
@@ -433,6 +468,8 @@ namespace Altevan.LensField
                                             this.Items[zoomlowerindex[i], irislowerindex[j], focuslowerindex[k]] is LensFieldCorrectorItem &&
                                             ((LensFieldCorrectorItem)this.Items[zoomlowerindex[i], irislowerindex[j], focuslowerindex[k]]).CorrectionArray != null)
                                         {
+                                            weightsum += zoomlowerfactor[i] * irislowerfactor[j] * focuslowerfactor[k];
+
                                             for (int a = 0; a < arraylength; a++)
                                             {
                                                 correctionarray[a] +=
@@ -443,6 +480,9 @@ namespace Altevan.LensField
                                     }
                                 }
                             }
+
+                            // a missing neighbour adds no weight, so scale back to the weights present.
+                            for (int a = 0; a < arraylength; a++) correctionarray[a] /= weightsum;
 
                             return correctionarray;
                         }

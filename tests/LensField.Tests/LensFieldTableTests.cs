@@ -112,6 +112,9 @@ namespace Altevan.LensField.Tests
                 }
             }
 
+            // a missing first item leaves the other items' indices in place.
+            corrector.Items[0, 0, 0] = null;
+
             Assert.True(corrector.GenerateTableInterpolators(25, 3.5, 1,
                 out int zl, out double zlf, out int zu, out double zuf,
                 out int il, out double ilf, out int iu, out double iuf,
@@ -146,6 +149,13 @@ namespace Altevan.LensField.Tests
 
             Curves.AssertEqual(new[] { 1, 0.65, 0.3 }, corrector.GenerateCorrectionArray(25, 2.8, 1));
             Curves.AssertEqual(new[] { 1, 0.825, 0.65, 0.475, 0.3 }, corrector.GenerateCorrectionArray(25, 2.8, 1, 1));
+
+            // a missing neighbour leaves the blend to the weights of those present.
+            corrector.Items = new LensFieldCorrectorItem[2, 2, 1];
+            corrector.Items[0, 0, 0] = CorrectorItem(10, 2, 1, 1, 0.8);
+            corrector.Items[1, 0, 0] = CorrectorItem(30, 2, 1, 1, 0.6);
+            corrector.Items[0, 1, 0] = CorrectorItem(10, 4, 1, 1, 0.4);
+            Curves.AssertEqual(new[] { 1, 0.6 }, corrector.GenerateCorrectionArray(20, 3, 1));
         }
 
         [Fact]
