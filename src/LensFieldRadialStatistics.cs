@@ -88,20 +88,20 @@ namespace Altevan.LensField
 			get
 			{
 				// Length is the shortest of the four arrays.
-				int num = m_MinArray.Length;
-				if (num > m_MaxArray.Length)
+				int length = m_MinArray.Length;
+				if (length > m_MaxArray.Length)
 				{
-					num = m_MaxArray.Length;
+					length = m_MaxArray.Length;
 				}
-				if (num > m_MeanArray.Length)
+				if (length > m_MeanArray.Length)
 				{
-					num = m_MeanArray.Length;
+					length = m_MeanArray.Length;
 				}
-				if (num > m_SDArray.Length)
+				if (length > m_SDArray.Length)
 				{
-					num = m_SDArray.Length;
+					length = m_SDArray.Length;
 				}
-				return num;
+				return length;
 			}
 		}
 
@@ -143,15 +143,15 @@ namespace Altevan.LensField
 		{
 			get
 			{
-				double num = m_MinArray[0];
+				double result = m_MinArray[0];
 				for (int i = 1; i < m_MinArray.Length; i++)
 				{
-					if (num > m_MinArray[i])
+					if (result > m_MinArray[i])
 					{
-						num = m_MinArray[i];
+						result = m_MinArray[i];
 					}
 				}
-				return num;
+				return result;
 			}
 		}
 
@@ -179,15 +179,15 @@ namespace Altevan.LensField
 		{
 			get
 			{
-				double num = m_MaxArray[0];
+				double result = m_MaxArray[0];
 				for (int i = 1; i < m_MaxArray.Length; i++)
 				{
-					if (num < m_MaxArray[i])
+					if (result < m_MaxArray[i])
 					{
-						num = m_MaxArray[i];
+						result = m_MaxArray[i];
 					}
 				}
-				return num;
+				return result;
 			}
 		}
 
@@ -212,15 +212,15 @@ namespace Altevan.LensField
 		{
 			get
 			{
-				double num = m_MeanArray[0];
+				double result = m_MeanArray[0];
 				for (int i = 1; i < m_MeanArray.Length; i++)
 				{
-					if (num > m_MeanArray[i])
+					if (result > m_MeanArray[i])
 					{
-						num = m_MeanArray[i];
+						result = m_MeanArray[i];
 					}
 				}
-				return num;
+				return result;
 			}
 		}
 
@@ -245,17 +245,17 @@ namespace Altevan.LensField
 		{
 			get
 			{
-				double num = m_MeanArray[0];
+				double result = m_MeanArray[0];
 				m_CacheMeanMaxIndex = 0;
 				for (int i = 1; i < m_MeanArray.Length; i++)
 				{
-					if (num < m_MeanArray[i])
+					if (result < m_MeanArray[i])
 					{
-						num = m_MeanArray[i];
+						result = m_MeanArray[i];
 						m_CacheMeanMaxIndex = i;
 					}
 				}
-				return num;
+				return result;
 			}
 		}
 
@@ -293,15 +293,15 @@ namespace Altevan.LensField
 		{
 			get
 			{
-				double num = m_SDArray[0];
+				double result = m_SDArray[0];
 				for (int i = 1; i < m_SDArray.Length; i++)
 				{
-					if (num > m_SDArray[i])
+					if (result > m_SDArray[i])
 					{
-						num = m_SDArray[i];
+						result = m_SDArray[i];
 					}
 				}
-				return num;
+				return result;
 			}
 		}
 
@@ -326,15 +326,15 @@ namespace Altevan.LensField
 		{
 			get
 			{
-				double num = m_SDArray[0];
+				double result = m_SDArray[0];
 				for (int i = 1; i < m_SDArray.Length; i++)
 				{
-					if (num < m_SDArray[i])
+					if (result < m_SDArray[i])
 					{
-						num = m_SDArray[i];
+						result = m_SDArray[i];
 					}
 				}
-				return num;
+				return result;
 			}
 		}
 
@@ -417,8 +417,8 @@ namespace Altevan.LensField
 				for (int i = 0; i < samplepoints.Count; i++)
 				{
 					PointF pointF = samplepoints[i];
-					Altevan.ImageObjects.Point imageobjectscentre = new Altevan.ImageObjects.Point((float)((double)pointF.X - sampleradius), (float)((double)samplepoints[i].Y - sampleradius));
-					image.SetROIEllipsoid(imageobjectscentre, (int)(2.0 * sampleradius), (int)(2.0 * sampleradius), 0, 0, 0);
+					Altevan.ImageObjects.Point topleft = new Altevan.ImageObjects.Point((float)((double)pointF.X - sampleradius), (float)((double)samplepoints[i].Y - sampleradius));
+					image.SetROIEllipsoid(topleft, (int)(2.0 * sampleradius), (int)(2.0 * sampleradius), 0, 0, 0);
 					image.PixelStatisticsWithinROI(out MinArray[i], out MaxArray[i], out MeanArray[i], out SDArray[i]);
 					image.SetROINone();
 				}
@@ -434,9 +434,9 @@ namespace Altevan.LensField
 			{
 				// The search ellipse is half the shorter side across, placed so it is centred on
 				// the image; this keeps bright edge regions out of the range.
-				int num = ((image.SizeX < image.SizeY) ? image.SizeX : image.SizeY) / 2;
-				Altevan.ImageObjects.Point imageobjectscentre = new Altevan.ImageObjects.Point((float)((image.SizeX - num) / 2), (float)((image.SizeY - num) / 2));
-				image.SetROIEllipsoid(imageobjectscentre, num, num, 0, 0, 0);
+				int searchsize = ((image.SizeX < image.SizeY) ? image.SizeX : image.SizeY) / 2;
+				Altevan.ImageObjects.Point topleft = new Altevan.ImageObjects.Point((float)((image.SizeX - searchsize) / 2), (float)((image.SizeY - searchsize) / 2));
+				image.SetROIEllipsoid(topleft, searchsize, searchsize, 0, 0, 0);
 				double mindata;
 				double maxdata;
 				image.PixelRangeWithinROI(out mindata, out maxdata);
@@ -456,12 +456,12 @@ namespace Altevan.LensField
 						result = true;
 						continue;
 					}
-					float num2 = ((Coordinates)item.CentreOfArea).x - image.SizeX / 2;
-					float num3 = ((Coordinates)item.CentreOfArea).y - image.SizeY / 2;
-					if (System.Math.Pow(num2, 2.0) + System.Math.Pow(num3, 2.0) < System.Math.Pow(centreoffsetx, 2.0) + System.Math.Pow(centreoffsety, 2.0))
+					float offsetx = ((Coordinates)item.CentreOfArea).x - image.SizeX / 2;
+					float offsety = ((Coordinates)item.CentreOfArea).y - image.SizeY / 2;
+					if (System.Math.Pow(offsetx, 2.0) + System.Math.Pow(offsety, 2.0) < System.Math.Pow(centreoffsetx, 2.0) + System.Math.Pow(centreoffsety, 2.0))
 					{
-						centreoffsetx = num2;
-						centreoffsety = num3;
+						centreoffsetx = offsetx;
+						centreoffsety = offsety;
 					}
 				}
 			}
@@ -477,25 +477,25 @@ namespace Altevan.LensField
 				// Corner angles are measured from the offset centre and wrapped into 0 to 2π,
 				// running right-bottom, left-bottom, left-top, right-top, so each band of angle
 				// maps to one image edge.
-				double num = System.Math.Atan2(imageheight / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
-				if (num < 0.0)
+				double rightbottomangle = System.Math.Atan2(imageheight / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
+				if (rightbottomangle < 0.0)
 				{
-					num += System.Math.PI * 2.0;
+					rightbottomangle += System.Math.PI * 2.0;
 				}
-				double num2 = System.Math.Atan2(imageheight / 2.0 - centreoffsety, (0.0 - imagewidth) / 2.0 - centreoffsetx);
-				if (num2 < 0.0)
+				double leftbottomangle = System.Math.Atan2(imageheight / 2.0 - centreoffsety, (0.0 - imagewidth) / 2.0 - centreoffsetx);
+				if (leftbottomangle < 0.0)
 				{
-					num2 += System.Math.PI * 2.0;
+					leftbottomangle += System.Math.PI * 2.0;
 				}
-				double num3 = System.Math.Atan2((0.0 - imageheight) / 2.0 - centreoffsety, (0.0 - imagewidth) / 2.0 - centreoffsetx);
-				if (num3 < 0.0)
+				double lefttopangle = System.Math.Atan2((0.0 - imageheight) / 2.0 - centreoffsety, (0.0 - imagewidth) / 2.0 - centreoffsetx);
+				if (lefttopangle < 0.0)
 				{
-					num3 += System.Math.PI * 2.0;
+					lefttopangle += System.Math.PI * 2.0;
 				}
-				double num4 = System.Math.Atan2((0.0 - imageheight) / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
-				if (num4 < 0.0)
+				double righttopangle = System.Math.Atan2((0.0 - imageheight) / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
+				if (righttopangle < 0.0)
 				{
-					num4 += System.Math.PI * 2.0;
+					righttopangle += System.Math.PI * 2.0;
 				}
 				// The angle is wrapped into 0 to 2π to be compared with the corner angles.
 				while (angle < 0.0)
@@ -508,19 +508,19 @@ namespace Altevan.LensField
 				}
 				// The length is the distance along the ray to the edge it leaves through, e.g.
 				// width 100, offset 0 and angle 0 give 50.
-				if (angle < num)
+				if (angle < rightbottomangle)
 				{
 					result = (int)System.Math.Floor((imagewidth / 2.0 - centreoffsetx) / System.Math.Abs(System.Math.Cos(angle)));
 				}
-				else if (angle < num2)
+				else if (angle < leftbottomangle)
 				{
 					result = (int)System.Math.Floor((imageheight / 2.0 - centreoffsety) / System.Math.Abs(System.Math.Sin(angle)));
 				}
-				else if (angle < num3)
+				else if (angle < lefttopangle)
 				{
 					result = (int)System.Math.Floor((imagewidth / 2.0 + centreoffsetx) / System.Math.Abs(System.Math.Cos(angle)));
 				}
-				else if (angle < num4)
+				else if (angle < righttopangle)
 				{
 					result = (int)System.Math.Floor((imageheight / 2.0 + centreoffsety) / System.Math.Abs(System.Math.Sin(angle)));
 				}
@@ -538,44 +538,44 @@ namespace Altevan.LensField
 			{
 				// The longest ray runs to the corner opposite the offset, e.g. 100 by 60 with
 				// offset (10, 0) gives sqrt(60² + 30²), truncated to 67.
-				double num = imagewidth / 2.0 + System.Math.Abs(centreoffsetx);
-				double num2 = imageheight / 2.0 + System.Math.Abs(centreoffsety);
-				return (int)System.Math.Sqrt(System.Math.Pow(num, 2.0) + System.Math.Pow(num2, 2.0));
+				double farx = imagewidth / 2.0 + System.Math.Abs(centreoffsetx);
+				double fary = imageheight / 2.0 + System.Math.Abs(centreoffsety);
+				return (int)System.Math.Sqrt(System.Math.Pow(farx, 2.0) + System.Math.Pow(fary, 2.0));
 			}
 			return 0;
 		}
 
 		public static double FindLongestRadialAngle(double imagewidth, double imageheight, double centreoffsetx, double centreoffsety)
 		{
-			double num = 0.0;
+			double angle = 0.0;
 			if (imagewidth > System.Math.Abs(2.0 * centreoffsetx) && imageheight > System.Math.Abs(2.0 * centreoffsety))
 			{
-				double num2 = imagewidth / 2.0 + System.Math.Abs(centreoffsetx);
-				double num3 = imageheight / 2.0 + System.Math.Abs(centreoffsety);
+				double farx = imagewidth / 2.0 + System.Math.Abs(centreoffsetx);
+				double fary = imageheight / 2.0 + System.Math.Abs(centreoffsety);
 				// Each quadrant of the offset points the ray at the opposite corner; a zero offset
 				// takes the first branch.
 				if (centreoffsetx <= 0.0 && centreoffsety <= 0.0)
 				{
-					num = System.Math.Atan2(num3, num2);
+					angle = System.Math.Atan2(fary, farx);
 				}
 				else if (centreoffsetx >= 0.0 && centreoffsety <= 0.0)
 				{
-					num = System.Math.Atan2(num3, 0.0 - num2);
+					angle = System.Math.Atan2(fary, 0.0 - farx);
 				}
 				else if (centreoffsetx >= 0.0 && centreoffsety >= 0.0)
 				{
-					num = System.Math.Atan2(0.0 - num3, 0.0 - num2);
+					angle = System.Math.Atan2(0.0 - fary, 0.0 - farx);
 				}
 				else if (centreoffsetx <= 0.0 && centreoffsety >= 0.0)
 				{
-					num = System.Math.Atan2(0.0 - num3, num2);
+					angle = System.Math.Atan2(0.0 - fary, farx);
 				}
-				while (num < 0.0)
+				while (angle < 0.0)
 				{
-					num += System.Math.PI * 2.0;
+					angle += System.Math.PI * 2.0;
 				}
 			}
-			return num;
+			return angle;
 		}
 
 		public static List<PointF> GenerateSamplePoints(double imagewidth, double imageheight, double centreoffsetx, double centreoffsety, double angle, int samplecount, double samplestep)
@@ -594,24 +594,24 @@ namespace Altevan.LensField
 		{
 			if (statslist != null && statslist.Count > 0)
 			{
-				int num = LengthMax(statslist);
+				int length = LengthMax(statslist);
 				List<double> list = new List<double>();
-				bool flag = false;
+				bool startmax = false;
 				switch (linealgorithm)
 				{
 				case LineAlgorithms.MeanRatioStartMax:
-					flag = true;
+					startmax = true;
 					break;
 				}
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < length; i++)
 				{
-					double num2 = 0.0;
-					double num3 = 0.0;
+					double falloffsum = 0.0;
+					double weightsum = 0.0;
 					foreach (LensFieldRadialStatistics item in statslist)
 					{
 						// With MeanRatioStartMax, positions up to the brightest point add count
 						// but no falloff, so these contribute a correction of 1.
-						if (flag && i <= item.MeanMaxIndex)
+						if (startmax && i <= item.MeanMaxIndex)
 						{
 							switch (combinealgorithm)
 							{
@@ -620,7 +620,7 @@ namespace Altevan.LensField
 							case CombineAlgorithms.Mean:
 							case CombineAlgorithms.WeightedMean1:
 							case CombineAlgorithms.WeightedMean2:
-								num3 += 1.0;
+								weightsum += 1.0;
 								break;
 							}
 						}
@@ -632,73 +632,73 @@ namespace Altevan.LensField
 							{
 								continue;
 							}
-							double num4 = 0.0;
+							double falloff = 0.0;
 							switch (linealgorithm)
 							{
 							case LineAlgorithms.MeanRatioStartMax:
 							case LineAlgorithms.MeanRatio:
 								// Falloff is the fraction below the line's brightest mean, e.g.
 								// max 200 and mean 150 give 0.25.
-								num4 = (item.MeanMax - item.MeanArray[i]) / item.MeanMax;
+								falloff = (item.MeanMax - item.MeanArray[i]) / item.MeanMax;
 								break;
 							}
 							switch (combinealgorithm)
 							{
 							case CombineAlgorithms.Mean:
-								num2 += num4;
-								num3 += 1.0;
+								falloffsum += falloff;
+								weightsum += 1.0;
 								break;
 							case CombineAlgorithms.WeightedMean1:
 							case CombineAlgorithms.WeightedMean2:
 							{
 								// Weight shrinks towards the outer edge: edge 10 at position 7
 								// gives 4, or 2 for WeightedMean2.
-								double num5 = item.OuterEdgeIndex(outeredge) - i + 1;
+								double weight = item.OuterEdgeIndex(outeredge) - i + 1;
 								if (combinealgorithm == CombineAlgorithms.WeightedMean2)
 								{
-									num5 = System.Math.Sqrt(num5);
+									weight = System.Math.Sqrt(weight);
 								}
-								num2 += num4 * num5;
-								num3 += num5;
+								falloffsum += falloff * weight;
+								weightsum += weight;
 								break;
 							}
 							case CombineAlgorithms.RMS:
-								num2 += System.Math.Pow(num4, 2.0);
-								num3 += 1.0;
+								falloffsum += System.Math.Pow(falloff, 2.0);
+								weightsum += 1.0;
 								break;
 							case CombineAlgorithms.Max:
 								// Max keeps the smallest falloff, so the correction is the highest
 								// of the lines.
-								if (num3 == 0.0 || num2 > num4)
+								if (weightsum == 0.0 || falloffsum > falloff)
 								{
-									num2 = num4;
+									falloffsum = falloff;
 								}
-								num3 += 1.0;
+								weightsum += 1.0;
 								break;
 							}
 						}
 					}
 					// The curve stops at the first position where no line contributes.
-					if (!(num3 > 0.0))
+					if (!(weightsum > 0.0))
 					{
 						break;
 					}
-					double num6 = 1.0;
+					double correction = 1.0;
 					switch (combinealgorithm)
 					{
 					case CombineAlgorithms.Mean:
 					case CombineAlgorithms.WeightedMean1:
 					case CombineAlgorithms.WeightedMean2:
-						num6 = 1.0 - num2 / num3;
+						correction = 1.0 - falloffsum / weightsum;
 						break;
 					case CombineAlgorithms.RMS:
-						num6 = 1.0 - System.Math.Sqrt(num2 / num3);
+						correction = 1.0 - System.Math.Sqrt(falloffsum / weightsum);
 						break;
 					case CombineAlgorithms.Max:
-						num6 = 1.0 - num2;
+						correction = 1.0 - falloffsum;
 						break;
 					}
-					list.Add(num6);
+					list.Add(correction);
 				}
 				if (list.Count > 0)
 				{
@@ -750,40 +750,40 @@ namespace Altevan.LensField
 			if (inputarray != null && inputarray.Length > 1 && kernel != null && kernel.Length > 1)
 			{
 				// The side weights count twice because each is applied to both neighbours, so the
-				// weights sum to num.
-				double num = kernel[0];
+				// weights sum to kernelsum.
+				double kernelsum = kernel[0];
 				for (int i = 1; i < kernel.Length; i++)
 				{
-					num += kernel[i] * 2.0;
+					kernelsum += kernel[i] * 2.0;
 				}
-				if (num != 0.0)
+				if (kernelsum != 0.0)
 				{
 					double[] array = new double[inputarray.Length];
 					for (int j = 0; j < array.Length; j++)
 					{
-						double num2 = inputarray[j] * kernel[0];
+						double sum = inputarray[j] * kernel[0];
 						for (int k = 1; k < kernel.Length; k++)
 						{
 							// Beyond either end the end value is repeated, so a flat curve passes
 							// through unchanged.
 							if (j - k < 0)
 							{
-								num2 += inputarray[0] * kernel[k];
+								sum += inputarray[0] * kernel[k];
 							}
 							else
 							{
-								num2 += inputarray[j - k] * kernel[k];
+								sum += inputarray[j - k] * kernel[k];
 							}
 							if (j + k >= inputarray.Length)
 							{
-								num2 += inputarray[inputarray.Length - 1] * kernel[k];
+								sum += inputarray[inputarray.Length - 1] * kernel[k];
 							}
 							else
 							{
-								num2 += inputarray[j + k] * kernel[k];
+								sum += inputarray[j + k] * kernel[k];
 							}
 						}
-						array[j] = num2 / num;
+						array[j] = sum / kernelsum;
 					}
 					return array;
 				}
