@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Altevan.ImageObjects;
@@ -283,7 +284,7 @@ namespace Altevan.LensField
 				// MeanMaxIndex is set as a side effect of reading MeanMax.
 				if (m_CacheMeanMaxIndex < 0)
 				{
-					double meanMax = MeanMax;
+					_ = MeanMax;
 				}
 				return m_CacheMeanMaxIndex;
 			}
@@ -416,8 +417,7 @@ namespace Altevan.LensField
 			{
 				for (int i = 0; i < samplepoints.Count; i++)
 				{
-					PointF pointF = samplepoints[i];
-					Altevan.ImageObjects.Point topleft = new Altevan.ImageObjects.Point((float)((double)pointF.X - sampleradius), (float)((double)samplepoints[i].Y - sampleradius));
+					Altevan.ImageObjects.Point topleft = new Altevan.ImageObjects.Point((float)(samplepoints[i].X - sampleradius), (float)(samplepoints[i].Y - sampleradius));
 					image.SetROIEllipsoid(topleft, (int)(2.0 * sampleradius), (int)(2.0 * sampleradius), 0, 0, 0);
 					image.PixelStatisticsWithinROI(out MinArray[i], out MaxArray[i], out MeanArray[i], out SDArray[i]);
 					image.SetROINone();
@@ -435,7 +435,7 @@ namespace Altevan.LensField
 				// The search ellipse is half the shorter side across, placed so it is centred on
 				// the image; this keeps bright edge regions out of the range.
 				int searchsize = ((image.SizeX < image.SizeY) ? image.SizeX : image.SizeY) / 2;
-				Altevan.ImageObjects.Point topleft = new Altevan.ImageObjects.Point((float)((image.SizeX - searchsize) / 2), (float)((image.SizeY - searchsize) / 2));
+				Altevan.ImageObjects.Point topleft = new Altevan.ImageObjects.Point((image.SizeX - searchsize) / 2, (image.SizeY - searchsize) / 2);
 				image.SetROIEllipsoid(topleft, searchsize, searchsize, 0, 0, 0);
 				double mindata;
 				double maxdata;
@@ -451,14 +451,14 @@ namespace Altevan.LensField
 				{
 					if (!result)
 					{
-						centreoffsetx = ((Coordinates)item.CentreOfArea).x - image.SizeX / 2;
-						centreoffsety = ((Coordinates)item.CentreOfArea).y - image.SizeY / 2;
+						centreoffsetx = item.CentreOfArea.x - image.SizeX / 2;
+						centreoffsety = item.CentreOfArea.y - image.SizeY / 2;
 						result = true;
 						continue;
 					}
-					float offsetx = ((Coordinates)item.CentreOfArea).x - image.SizeX / 2;
-					float offsety = ((Coordinates)item.CentreOfArea).y - image.SizeY / 2;
-					if (System.Math.Pow(offsetx, 2.0) + System.Math.Pow(offsety, 2.0) < System.Math.Pow(centreoffsetx, 2.0) + System.Math.Pow(centreoffsety, 2.0))
+					float offsetx = item.CentreOfArea.x - image.SizeX / 2;
+					float offsety = item.CentreOfArea.y - image.SizeY / 2;
+					if (Math.Pow(offsetx, 2.0) + Math.Pow(offsety, 2.0) < Math.Pow(centreoffsetx, 2.0) + Math.Pow(centreoffsety, 2.0))
 					{
 						centreoffsetx = offsetx;
 						centreoffsety = offsety;
@@ -472,61 +472,61 @@ namespace Altevan.LensField
 		{
 			int result = 0;
 			// Returns 0 unless the offset centre lies inside the image.
-			if (imagewidth > System.Math.Abs(2.0 * centreoffsetx) && imageheight > System.Math.Abs(2.0 * centreoffsety))
+			if (imagewidth > Math.Abs(2.0 * centreoffsetx) && imageheight > Math.Abs(2.0 * centreoffsety))
 			{
 				// Corner angles are measured from the offset centre and wrapped into 0 to 2π,
 				// running right-bottom, left-bottom, left-top, right-top, so each band of angle
 				// maps to one image edge.
-				double rightbottomangle = System.Math.Atan2(imageheight / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
+				double rightbottomangle = Math.Atan2(imageheight / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
 				if (rightbottomangle < 0.0)
 				{
-					rightbottomangle += System.Math.PI * 2.0;
+					rightbottomangle += Math.PI * 2.0;
 				}
-				double leftbottomangle = System.Math.Atan2(imageheight / 2.0 - centreoffsety, (0.0 - imagewidth) / 2.0 - centreoffsetx);
+				double leftbottomangle = Math.Atan2(imageheight / 2.0 - centreoffsety, -imagewidth / 2.0 - centreoffsetx);
 				if (leftbottomangle < 0.0)
 				{
-					leftbottomangle += System.Math.PI * 2.0;
+					leftbottomangle += Math.PI * 2.0;
 				}
-				double lefttopangle = System.Math.Atan2((0.0 - imageheight) / 2.0 - centreoffsety, (0.0 - imagewidth) / 2.0 - centreoffsetx);
+				double lefttopangle = Math.Atan2(-imageheight / 2.0 - centreoffsety, -imagewidth / 2.0 - centreoffsetx);
 				if (lefttopangle < 0.0)
 				{
-					lefttopangle += System.Math.PI * 2.0;
+					lefttopangle += Math.PI * 2.0;
 				}
-				double righttopangle = System.Math.Atan2((0.0 - imageheight) / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
+				double righttopangle = Math.Atan2(-imageheight / 2.0 - centreoffsety, imagewidth / 2.0 - centreoffsetx);
 				if (righttopangle < 0.0)
 				{
-					righttopangle += System.Math.PI * 2.0;
+					righttopangle += Math.PI * 2.0;
 				}
 				// The angle is wrapped into 0 to 2π to be compared with the corner angles.
 				while (angle < 0.0)
 				{
-					angle += System.Math.PI * 2.0;
+					angle += Math.PI * 2.0;
 				}
-				while (angle > System.Math.PI * 2.0)
+				while (angle > Math.PI * 2.0)
 				{
-					angle -= System.Math.PI * 2.0;
+					angle -= Math.PI * 2.0;
 				}
 				// The length is the distance along the ray to the edge it leaves through, e.g.
 				// width 100, offset 0 and angle 0 give 50.
 				if (angle < rightbottomangle)
 				{
-					result = (int)System.Math.Floor((imagewidth / 2.0 - centreoffsetx) / System.Math.Abs(System.Math.Cos(angle)));
+					result = (int)Math.Floor((imagewidth / 2.0 - centreoffsetx) / Math.Abs(Math.Cos(angle)));
 				}
 				else if (angle < leftbottomangle)
 				{
-					result = (int)System.Math.Floor((imageheight / 2.0 - centreoffsety) / System.Math.Abs(System.Math.Sin(angle)));
+					result = (int)Math.Floor((imageheight / 2.0 - centreoffsety) / Math.Abs(Math.Sin(angle)));
 				}
 				else if (angle < lefttopangle)
 				{
-					result = (int)System.Math.Floor((imagewidth / 2.0 + centreoffsetx) / System.Math.Abs(System.Math.Cos(angle)));
+					result = (int)Math.Floor((imagewidth / 2.0 + centreoffsetx) / Math.Abs(Math.Cos(angle)));
 				}
 				else if (angle < righttopangle)
 				{
-					result = (int)System.Math.Floor((imageheight / 2.0 + centreoffsety) / System.Math.Abs(System.Math.Sin(angle)));
+					result = (int)Math.Floor((imageheight / 2.0 + centreoffsety) / Math.Abs(Math.Sin(angle)));
 				}
 				else
 				{
-					result = (int)System.Math.Floor((imagewidth / 2.0 - centreoffsetx) / System.Math.Abs(System.Math.Cos(angle)));
+					result = (int)Math.Floor((imagewidth / 2.0 - centreoffsetx) / Math.Abs(Math.Cos(angle)));
 				}
 			}
 			return result;
@@ -534,13 +534,13 @@ namespace Altevan.LensField
 
 		public static int FindLongestRadialLength(double imagewidth, double imageheight, double centreoffsetx, double centreoffsety)
 		{
-			if (imagewidth > System.Math.Abs(2.0 * centreoffsetx) && imageheight > System.Math.Abs(2.0 * centreoffsety))
+			if (imagewidth > Math.Abs(2.0 * centreoffsetx) && imageheight > Math.Abs(2.0 * centreoffsety))
 			{
 				// The longest ray runs to the corner opposite the offset, e.g. 100 by 60 with
 				// offset (10, 0) gives sqrt(60² + 30²), truncated to 67.
-				double farx = imagewidth / 2.0 + System.Math.Abs(centreoffsetx);
-				double fary = imageheight / 2.0 + System.Math.Abs(centreoffsety);
-				return (int)System.Math.Sqrt(System.Math.Pow(farx, 2.0) + System.Math.Pow(fary, 2.0));
+				double farx = imagewidth / 2.0 + Math.Abs(centreoffsetx);
+				double fary = imageheight / 2.0 + Math.Abs(centreoffsety);
+				return (int)Math.Sqrt(Math.Pow(farx, 2.0) + Math.Pow(fary, 2.0));
 			}
 			return 0;
 		}
@@ -548,31 +548,31 @@ namespace Altevan.LensField
 		public static double FindLongestRadialAngle(double imagewidth, double imageheight, double centreoffsetx, double centreoffsety)
 		{
 			double angle = 0.0;
-			if (imagewidth > System.Math.Abs(2.0 * centreoffsetx) && imageheight > System.Math.Abs(2.0 * centreoffsety))
+			if (imagewidth > Math.Abs(2.0 * centreoffsetx) && imageheight > Math.Abs(2.0 * centreoffsety))
 			{
-				double farx = imagewidth / 2.0 + System.Math.Abs(centreoffsetx);
-				double fary = imageheight / 2.0 + System.Math.Abs(centreoffsety);
+				double farx = imagewidth / 2.0 + Math.Abs(centreoffsetx);
+				double fary = imageheight / 2.0 + Math.Abs(centreoffsety);
 				// Each quadrant of the offset points the ray at the opposite corner; a zero offset
 				// takes the first branch.
 				if (centreoffsetx <= 0.0 && centreoffsety <= 0.0)
 				{
-					angle = System.Math.Atan2(fary, farx);
+					angle = Math.Atan2(fary, farx);
 				}
 				else if (centreoffsetx >= 0.0 && centreoffsety <= 0.0)
 				{
-					angle = System.Math.Atan2(fary, 0.0 - farx);
+					angle = Math.Atan2(fary, -farx);
 				}
 				else if (centreoffsetx >= 0.0 && centreoffsety >= 0.0)
 				{
-					angle = System.Math.Atan2(0.0 - fary, 0.0 - farx);
+					angle = Math.Atan2(-fary, -farx);
 				}
 				else if (centreoffsetx <= 0.0 && centreoffsety >= 0.0)
 				{
-					angle = System.Math.Atan2(0.0 - fary, farx);
+					angle = Math.Atan2(-fary, farx);
 				}
 				while (angle < 0.0)
 				{
-					angle += System.Math.PI * 2.0;
+					angle += Math.PI * 2.0;
 				}
 			}
 			return angle;
@@ -585,7 +585,7 @@ namespace Altevan.LensField
 			{
 				// Point i lies i × samplestep along the ray from the offset centre, so point 0 is
 				// the centre itself.
-				list.Add(new PointF((float)(imagewidth / 2.0 + centreoffsetx + samplestep * (double)i * System.Math.Cos(angle)), (float)(imageheight / 2.0 + centreoffsety + samplestep * (double)i * System.Math.Sin(angle))));
+				list.Add(new PointF((float)(imagewidth / 2.0 + centreoffsetx + samplestep * i * Math.Cos(angle)), (float)(imageheight / 2.0 + centreoffsety + samplestep * i * Math.Sin(angle))));
 			}
 			return list;
 		}
@@ -656,14 +656,14 @@ namespace Altevan.LensField
 								double weight = item.OuterEdgeIndex(outeredge) - i + 1;
 								if (combinealgorithm == CombineAlgorithms.WeightedMean2)
 								{
-									weight = System.Math.Sqrt(weight);
+									weight = Math.Sqrt(weight);
 								}
 								falloffsum += falloff * weight;
 								weightsum += weight;
 								break;
 							}
 							case CombineAlgorithms.RMS:
-								falloffsum += System.Math.Pow(falloff, 2.0);
+								falloffsum += Math.Pow(falloff, 2.0);
 								weightsum += 1.0;
 								break;
 							case CombineAlgorithms.Max:
@@ -679,7 +679,7 @@ namespace Altevan.LensField
 						}
 					}
 					// The curve stops at the first position where no line contributes.
-					if (!(weightsum > 0.0))
+					if (weightsum <= 0.0)
 					{
 						break;
 					}
@@ -692,7 +692,7 @@ namespace Altevan.LensField
 						correction = 1.0 - falloffsum / weightsum;
 						break;
 					case CombineAlgorithms.RMS:
-						correction = 1.0 - System.Math.Sqrt(falloffsum / weightsum);
+						correction = 1.0 - Math.Sqrt(falloffsum / weightsum);
 						break;
 					case CombineAlgorithms.Max:
 						correction = 1.0 - falloffsum;
@@ -724,7 +724,7 @@ namespace Altevan.LensField
 					case PostProcessAlgorithms.Smooth:
 					case PostProcessAlgorithms.UnkinkSmooth:
 						// The kernel holds e^-k for k = 0..9.
-						return GenerateFilteredArray(array, new double[10]
+						return GenerateFilteredArray(array, new double[]
 						{
 							1.0,
 							0.367879441,
