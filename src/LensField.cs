@@ -339,9 +339,9 @@ namespace Altevan.LensField
             focus = 0.0;
 
             char[] delimit = { '-', '\t' };
-            string[] hiveparts = System.IO.Path.GetFileNameWithoutExtension(filename).Split(delimit);
+            string[] nameparts = System.IO.Path.GetFileNameWithoutExtension(filename).Split(delimit);
 
-            foreach (string part in hiveparts)
+            foreach (string part in nameparts)
             {
                 if (part.StartsWith("z"))
                 {
@@ -505,13 +505,13 @@ namespace Altevan.LensField
                 }
                 else if (outputarraypitch > 0 && this.CorrectionArrayPitch > 0)
                 {
-                    int outputCount = ((int)Math.Floor((double)(intresult.Length - 1) * this.CorrectionArrayPitch / outputarraypitch)) + 1;
+                    int outputCount = ((int)Math.Floor((intresult.Length - 1) * this.CorrectionArrayPitch / outputarraypitch)) + 1;
                     double[] result = new double[outputCount];
                     double fract;
 
                     for (int i = 0; i < outputCount; i++)
                     {
-                        fract = (double)i * outputarraypitch / this.CorrectionArrayPitch;
+                        fract = i * outputarraypitch / this.CorrectionArrayPitch;
 
                         int lower = (int)Math.Floor(fract);
                         int upper = (int)Math.Ceiling(fract);
@@ -740,7 +740,7 @@ namespace Altevan.LensField
 
                 if (!String.IsNullOrEmpty(corrector.Comment)) { result.Add(new XElement(ns + "Comment", LensFieldXML.ToSavedASCII(corrector.Comment))); }
 
-                if (corrector.CorrectionArrayPitch > 0) { result.Add(new XElement(ns + "CorrectionArrayPitch", corrector.CorrectionArrayPitch.ToString(CultureInfo.InvariantCulture.NumberFormat))); };
+                if (corrector.CorrectionArrayPitch > 0) { result.Add(new XElement(ns + "CorrectionArrayPitch", corrector.CorrectionArrayPitch.ToString(CultureInfo.InvariantCulture.NumberFormat))); }
 
                 // add correction item table.
 

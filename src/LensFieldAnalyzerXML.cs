@@ -158,7 +158,7 @@ namespace Altevan.LensField
                     }
                     if (irisCount > 0)
                     {
-                        tableelement.Add(new XAttribute("IrisCount", irisCount));;
+                        tableelement.Add(new XAttribute("IrisCount", irisCount));
                     }
                     if (zoomCount > 0)
                     {
